@@ -20,6 +20,7 @@ public static class FileviaServer
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Limits.MaxRequestBodySize = null);
         var app = builder.Build();
         var tokens = new ConcurrentDictionary<string, bool>(
             (builder.Configuration["tokens"] ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(t => KeyValuePair.Create(t, true)));
