@@ -44,6 +44,7 @@ public class MainWindowViewModelTests
         viewModel.ReceiverName = "Desk";
         viewModel.PairingToken = "T1";
         viewModel.DownloadDirectory = Path.Combine(profile, "in");
+        viewModel.SetDownloadDirectory(null);
 
         await viewModel.PairCommand.ExecuteAsync(null);
         await TestSupport.WaitUntilAsync(() => viewModel.StatusTitle == "Desk online");

@@ -359,7 +359,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public void SetDownloadDirectory(string? directory)
     {
-        DownloadDirectory = directory;
+        DownloadDirectory = directory ?? DownloadDirectory;
     }
 
     private async Task SaveSettingsCoreAsync()
