@@ -42,9 +42,9 @@ public class App : Avalonia.Application
             // One HttpClient is shared by the receiver and the update service.
             HttpClient apiClient = new();
             JsonSettingsStore settingsStore = new(paths);
-            ProtectedIntakeKeyStore tokenStore = new(paths);
+            ProtectedIntakeKeyStore keyStore = new(paths);
             WindowsStartupService startupService = new();
-            IntakeReceiverService receiverService = new(apiClient, api, tokenStore);
+            IntakeReceiverService receiverService = new(apiClient, api, keyStore);
             UpdateService updateService = new(apiClient, new UpdateOptions
             {
                 ManifestUrl = GetUpdateManifestUrl()
